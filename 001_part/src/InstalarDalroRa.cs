@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+class InstalarDalroRa {
+    [DllImport("user32.dll", SetLastError = true)]
+    static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
+    /// <summary>
+    /// TO and ON are the SystemParametersInfo actions for the screensaver timeout and active flag;
+    /// every call passes 3, INI | SEND, so the change is saved to the profile and broadcast.
+    /// </summary>
+    const uint TO = 15, ON = 17, INI = 1, SEND = 2;
+    const string T = "El tiempo con Pehuén y Vilu";
+
+    [STAThread]
+    static int Main(string[] args) {
+        Application.EnableVisualStyles();
+        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalroRa");
+        string scr = Path.Combine(dir, "DalroRa.scr");
+
+        // Accepts "/u" or "-u" in any case, so "-U" also uninstalls.
+        if (args.Length > 0 && args[0].Replace('-', '/').ToLowerInvariant() == "/u") {
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true))
+                if (k != null) k.DeleteValue("SCRNSAVE.EXE", false);
+            SystemParametersInfo(ON, 0, IntPtr.Zero, 3);
+            try { if (File.Exists(scr)) File.Delete(scr); } catch {}
+            MessageBox.Show("Protector quitado.", T, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return 0;
+        }
+
+        DialogResult r = MessageBox.Show(
+            "Se instalará el protector de pantalla \"" + T + "\" para este usuario,\n" +
+            "activo a los 5 minutos sin usar el PC (lugar inicial: Villarrica).\n\n" +
+            "Después puedes cambiar el tiempo de espera, y elegir el lugar de una lista con el botón Configuración.\n\n" +
+            "¿Instalar?",
+            T, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        if (r != DialogResult.Yes) return 0;
+
+        try {
+            Directory.CreateDirectory(dir);
+            // A missing resource gives a null stream, so CopyTo throws and the outer catch reports
+            // the failure and returns 1.
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("DalroRa.scr"))
+            using (FileStream f = File.Create(scr))
+                s.CopyTo(f);
+
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true)) {
+                k.SetValue("SCRNSAVE.EXE", scr, RegistryValueKind.String);
+                k.SetValue("ScreenSaveActive", "1", RegistryValueKind.String);
+                // The timeout is in seconds, stored as a string: 300 = 5 minutes.
+                k.SetValue("ScreenSaveTimeOut", "300", RegistryValueKind.String);
+            }
+            SystemParametersInfo(TO, 300, IntPtr.Zero, 3);
+            SystemParametersInfo(ON, 1, IntPtr.Zero, 3);
+
+            try {
+                // A preview start failure or a run past 3 seconds is ignored; the install still
+                // counts as done.
+                ProcessStartInfo p = new ProcessStartInfo(scr, "/p 0");
+                p.UseShellExecute = false;
+                Process.Start(p).WaitForExit(3000);
+            } catch {}
+        } catch (Exception ex) {
+            MessageBox.Show("No se pudo instalar:\n" + ex.Message, T, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return 1;
+        }
+
+        MessageBox.Show(
+            "Listo. El protector se activará a los 5 minutos sin usar el PC.\n\n" +
+            "Se abrirá la ventana de Windows: ahí puedes cambiar los minutos, y con el botón\n" +
+            "\"Configuración\" elegir el lugar de una lista (Villarrica, Pucón, Licán Ray...).",
+            T, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        // Index 1 of desk.cpl is the screensaver tab.
+        try { Process.Start("rundll32.exe", "shell32.dll,Control_RunDLL desk.cpl,,1"); } catch {}
+        return 0;
+    }
+}
