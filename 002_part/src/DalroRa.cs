@@ -202,7 +202,7 @@ class DalroRa
                 string temporal = Path.Combine(Path.GetTempPath(), "DalroRaPrueba.exe");
                 // Overwrites the previous copy in the temp folder; if that copy is still running,
                 // the copy fails and the message box shows the error.
-                File.Copy(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, temporal, true);
+                File.Copy(Application.ExecutablePath, temporal, true);
                 System.Diagnostics.Process.Start(temporal, "/t");
             }
             catch (Exception ex)
