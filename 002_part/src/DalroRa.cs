@@ -193,9 +193,12 @@ class DalroRa
             return Sitio + "/tiempo/escena/" + lugares[combo.SelectedIndex][0];
         };
 
+        byte[] anterior = null;
         prueba.Click += delegate
         {
-            // Saved first because the test process reads the place from the config file.
+            // Saved first because the test process reads the place from the config file; the file
+            // as it was before the first test is kept so that Cancel can put it back.
+            if (anterior == null) anterior = File.ReadAllBytes(ArchivoConfig());
             GuardarUrl(urlElegida());
             try
             {
@@ -213,6 +216,7 @@ class DalroRa
 
         f.Controls.AddRange(new Control[] { lbl, combo, info, prueba, ok, cancel });
         if (f.ShowDialog() == DialogResult.OK) GuardarUrl(urlElegida());
+        else if (anterior != null) File.WriteAllBytes(ArchivoConfig(), anterior);
     }
 
     static string Navegador()
@@ -306,8 +310,9 @@ class DalroRa
         {
             // Returns the first match's command line, or null if there is none or the query fails.
             using (var q = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + pid))
-                foreach (ManagementObject o in q.Get())
-                    return o["CommandLine"] as string;
+            using (var lista = q.Get())
+                foreach (ManagementObject o in lista)
+                    using (o) return o["CommandLine"] as string;
         }
         catch { }
         return null;
