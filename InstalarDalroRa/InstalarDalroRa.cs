@@ -10,11 +10,11 @@ class InstalarDalroRa {
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
     /// <summary>
-    /// TO and ON are the SystemParametersInfo actions for the screensaver timeout and active flag;
-    /// every call passes 3, INI | SEND, so the change is saved to the profile and broadcast.
+    /// The SystemParametersInfo actions for the screensaver timeout and active flag; every call saves
+    /// the change to the profile and broadcasts it.
     /// </summary>
-    const uint TO = 15, ON = 17, INI = 1, SEND = 2;
-    const string T = "El tiempo con Pehuén y Vilu";
+    const uint SPI_SETSCREENSAVETIMEOUT = 15, SPI_SETSCREENSAVEACTIVE = 17, SPIF_UPDATEINIFILE = 1, SPIF_SENDCHANGE = 2;
+    const string Titulo = "El tiempo con Pehuén y Vilu";
 
     [STAThread]
     static int Main(string[] args) {
@@ -26,18 +26,18 @@ class InstalarDalroRa {
         if (args.Length > 0 && args[0].Replace('-', '/').ToLowerInvariant() == "/u") {
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true))
                 if (k != null) k.DeleteValue("SCRNSAVE.EXE", false);
-            SystemParametersInfo(ON, 0, IntPtr.Zero, 3);
+            SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, 0, IntPtr.Zero, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
             try { if (File.Exists(scr)) File.Delete(scr); } catch {}
-            MessageBox.Show("Protector quitado.", T, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show("Protector quitado.", Titulo, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 0;
         }
 
         DialogResult r = MessageBox.Show(
-            "Se instalará el protector de pantalla \"" + T + "\" para este usuario,\n" +
+            "Se instalará el protector de pantalla \"" + Titulo + "\" para este usuario,\n" +
             "activo a los 5 minutos sin usar el PC (lugar inicial: Villarrica).\n\n" +
             "Después puedes cambiar el tiempo de espera, y elegir el lugar de una lista con el botón Configuración.\n\n" +
             "¿Instalar?",
-            T, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            Titulo, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         if (r != DialogResult.Yes) return 0;
 
         try {
@@ -54,8 +54,8 @@ class InstalarDalroRa {
                 // The timeout is in seconds, stored as a string: 300 = 5 minutes.
                 k.SetValue("ScreenSaveTimeOut", "300", RegistryValueKind.String);
             }
-            SystemParametersInfo(TO, 300, IntPtr.Zero, 3);
-            SystemParametersInfo(ON, 1, IntPtr.Zero, 3);
+            SystemParametersInfo(SPI_SETSCREENSAVETIMEOUT, 300, IntPtr.Zero, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
+            SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, 1, IntPtr.Zero, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
 
             try {
                 // A preview start failure or a run past 3 seconds is ignored; the install still
@@ -65,7 +65,7 @@ class InstalarDalroRa {
                 Process.Start(p).WaitForExit(3000);
             } catch {}
         } catch (Exception ex) {
-            MessageBox.Show("No se pudo instalar:\n" + ex.Message, T, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("No se pudo instalar:\n" + ex.Message, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
 
@@ -73,7 +73,7 @@ class InstalarDalroRa {
             "Listo. El protector se activará a los 5 minutos sin usar el PC.\n\n" +
             "Se abrirá la ventana de Windows: ahí puedes cambiar los minutos, y con el botón\n" +
             "\"Configuración\" elegir el lugar de una lista (Villarrica, Pucón, Licán Ray...).",
-            T, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            Titulo, MessageBoxButtons.OK, MessageBoxIcon.Information);
         // Index 1 of desk.cpl is the screensaver tab.
         try { Process.Start("rundll32.exe", "shell32.dll,Control_RunDLL desk.cpl,,1"); } catch {}
         return 0;
