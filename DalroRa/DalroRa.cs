@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -97,9 +98,9 @@ class DalroRa
 
     // Lee los lugares publicados desde el servidor (Cartelera → Lugares del tiempo en
     // Odoo); si no hay conexión, usa la lista de respaldo.
-    static System.Collections.Generic.List<string[]> Lugares()
+    static List<string[]> Lugares()
     {
-        var lista = new System.Collections.Generic.List<string[]>();
+        var lista = new List<string[]>();
         try
         {
             // Sets TLS 1.2 for the whole process.
@@ -206,7 +207,7 @@ class DalroRa
                 // Overwrites the previous copy in the temp folder; if that copy is still running,
                 // the copy fails and the message box shows the error.
                 File.Copy(Application.ExecutablePath, temporal, true);
-                System.Diagnostics.Process.Start(temporal, "/t");
+                Process.Start(temporal, "/t");
             }
             catch (Exception ex)
             {
@@ -261,14 +262,14 @@ class DalroRa
         // Perfil propio: sin sesiones ni mensajes de Chrome.
         string perfil = Path.Combine(Path.GetTempPath(), "DalroRaPerfil");
         bool edge = navegador.IndexOf("msedge", StringComparison.OrdinalIgnoreCase) >= 0;
-        string args2 = "--kiosk \"" + url + "\" " + (edge ? "--edge-kiosk-type=fullscreen " : "") +
+        string argumentos = "--kiosk \"" + url + "\" " + (edge ? "--edge-kiosk-type=fullscreen " : "") +
                 "--user-data-dir=\"" + perfil + "\" --no-first-run " +
                 "--disable-session-crashed-bubble --autoplay-policy=no-user-gesture-required " +
                 "--disable-features=TranslateUI,msEdgeSidebar";
 
         Thread.Sleep(400);
         uint entrada = UltimaEntrada();
-        var chrome = System.Diagnostics.Process.Start(new ProcessStartInfo(navegador, args2) { UseShellExecute = false });
+        var chrome = Process.Start(new ProcessStartInfo(navegador, argumentos) { UseShellExecute = false });
         uint t0 = GetTickCount();
 
         while (!chrome.HasExited)
@@ -292,7 +293,7 @@ class DalroRa
         // test run started from the settings dialog.
         try
         {
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(navegador)))
+            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(navegador)))
                 try
                 {
                     string cmd = LineaDeComando(p.Id);
